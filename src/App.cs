@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using ValneVik.Zeit.Views;
 using ValneVik.Zeit.ViewModels;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace ValneVik.Zeit;
@@ -65,6 +65,8 @@ public partial class App : Application
 
                 // Throws if the "TrayIcon" resource is missing; the outer catch then reports it.
                 _trayIcon = (TaskbarIcon)FindResource("TrayIcon");
+                // A TaskbarIcon declared as a resource appears in the tray only once created.
+                _trayIcon.ForceCreate(false);
 
                 // WPF can't read multi-res .ico directly, load PNG
                 var logoIcon = LoadLogoIcon();

@@ -12,6 +12,10 @@ public record StempelResult
     public string? Message { get; init; }
     public string? Error { get; init; }
     public string? GeofenceWarning { get; init; }
+    /// <summary>
+    /// null means the server did not say whether an entry was started. It is not the same as
+    /// false.
+    /// </summary>
     public bool? Started { get; init; }
     public List<string>? Warnings { get; init; }
 }

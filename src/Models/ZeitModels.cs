@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Serialization;
 
 namespace ValneVik.Zeit.Models
 {
@@ -11,57 +13,93 @@ namespace ValneVik.Zeit.Models
     }
 
     /// <summary>
+    /// Laufender Zeit-Eintrag.
     /// The defaults match the fallbacks in GetStatusAsync, so a record created without the service
     /// gets the same values.
     /// </summary>
     public record RunningEntry
     {
-        public string Id { get; init; } = "";
-        public string? ProjectId { get; init; }
-        public string? OrgId { get; init; }
-        public string? ProjectName { get; init; }
-        public string? OrgName { get; init; }
-        public string? AuftragNummer { get; init; }
-        public string? AuftragTitel { get; init; }
-        public string? AuftragKundeName { get; init; }
-        public string Beginn { get; init; } = "";
-        public string Typ { get; init; } = "arbeit";
-        public string? Datum { get; init; }
-        public string? Taetigkeit { get; init; }
-        public string? FahrtVon { get; init; }
-        public string? FahrtNach { get; init; }
+        [JsonPropertyName("id")]            public string Id { get; init; } = "";
+        [JsonPropertyName("projectId")]     public string? ProjectId { get; init; }
+        [JsonPropertyName("orgId")]         public string? OrgId { get; init; }
+        [JsonPropertyName("projectName")]   public string? ProjectName { get; init; }
+        [JsonPropertyName("orgName")]       public string? OrgName { get; init; }
+        [JsonPropertyName("auftragNummer")] public string? AuftragNummer { get; init; }
+        [JsonPropertyName("auftragTitel")]  public string? AuftragTitel { get; init; }
+        [JsonPropertyName("auftragKundeName")] public string? AuftragKundeName { get; init; }
+        [JsonPropertyName("beginn")]        public string Beginn { get; init; } = "";
+        /// <summary>
+        /// Defaults to "arbeit" when the JSON has no "typ"; TodayEntry defaults to "" instead.
+        /// </summary>
+        [JsonPropertyName("typ")]           public string Typ { get; init; } = "arbeit";
+        [JsonPropertyName("datum")]         public string? Datum { get; init; }
+        [JsonPropertyName("taetigkeit")]    public string? Taetigkeit { get; init; }
+        [JsonPropertyName("fahrtVon")]      public string? FahrtVon { get; init; }
+        [JsonPropertyName("fahrtNach")]     public string? FahrtNach { get; init; }
     }
 
+    /// <summary>
+    /// Historischer Tageseintrag.
+    /// </summary>
     public record TodayEntry
     {
-        public string Id { get; init; } = "";
-        public string? ProjectId { get; init; }
-        public string? OrgId { get; init; }
-        public string? ProjectName { get; init; }
-        public string? OrgName { get; init; }
-        public string? AuftragNummer { get; init; }
-        public string? AuftragTitel { get; init; }
-        public string? AuftragKundeName { get; init; }
+        [JsonPropertyName("id")]             public string Id { get; init; } = "";
+        [JsonPropertyName("projectId")]      public string? ProjectId { get; init; }
+        [JsonPropertyName("orgId")]          public string? OrgId { get; init; }
+        [JsonPropertyName("projectName")]    public string? ProjectName { get; init; }
+        [JsonPropertyName("orgName")]        public string? OrgName { get; init; }
+        [JsonPropertyName("auftragNummer")]  public string? AuftragNummer { get; init; }
+        [JsonPropertyName("auftragTitel")]   public string? AuftragTitel { get; init; }
+        [JsonPropertyName("auftragKundeName")] public string? AuftragKundeName { get; init; }
         /// <summary>
         /// Defaults to "", unlike RunningEntry.Typ, so an entry with no type is not taken for
         /// "arbeit".
         /// </summary>
-        public string Typ { get; init; } = "";
-        public string? Beginn { get; init; }
-        public string? Ende { get; init; }
+        [JsonPropertyName("typ")]            public string Typ { get; init; } = "";
+        [JsonPropertyName("beginn")]         public string? Beginn { get; init; }
+        [JsonPropertyName("ende")]           public string? Ende { get; init; }
         /// <summary>
         /// PauseMinuten is 0 when absent, but DauerMinuten stays null, for example for an entry
         /// without an end time.
         /// </summary>
-        public int PauseMinuten { get; init; }
-        public int? DauerMinuten { get; init; }
-        public string? Status { get; init; }
-        public string? Taetigkeit { get; init; }
-        public string? FahrtVon { get; init; }
-        public string? FahrtNach { get; init; }
-        public double? Fahrstrecke { get; init; }
-        public string? SonstigesArt { get; init; }
-        public string? Notiz { get; init; }
+        [JsonPropertyName("pauseMinuten")]   public int PauseMinuten { get; init; }
+        /// <summary>
+        /// Nullable, so a missing duration stays distinguishable from zero minutes, whereas a missing
+        /// "pauseMinuten" becomes 0.
+        /// </summary>
+        [JsonPropertyName("dauerMinuten")]   public int? DauerMinuten { get; init; }
+        [JsonPropertyName("status")]         public string? Status { get; init; }
+        [JsonPropertyName("taetigkeit")]     public string? Taetigkeit { get; init; }
+        [JsonPropertyName("fahrtVon")]       public string? FahrtVon { get; init; }
+        [JsonPropertyName("fahrtNach")]      public string? FahrtNach { get; init; }
+        [JsonPropertyName("fahrstrecke")]    public double? Fahrstrecke { get; init; }
+        [JsonPropertyName("sonstigesArt")]   public string? SonstigesArt { get; init; }
+        [JsonPropertyName("notiz")]          public string? Notiz { get; init; }
+
+        /// <summary>Anzeige-Name für die Listen-Sicht.</summary>
+        public string DisplayName
+        {
+            get
+            {
+                // Precedence is fixed: a project name wins over order, organisation, activity and
+                // travel route, so an entry with both a project and an order shows only the project.
+                if (!string.IsNullOrEmpty(ProjectName)) return ProjectName!;
+                // Null or empty parts are dropped before joining, so number "A-7" with no title gives
+                // "A-7" with no trailing space; number "A-7" and title "Dach" give "A-7 Dach".
+                var auftrag = string.Join(" ", new[] { AuftragNummer, AuftragTitel }.Where(s => !string.IsNullOrEmpty(s)));
+                if (!string.IsNullOrEmpty(auftrag))
+                    return !string.IsNullOrEmpty(AuftragKundeName) ? auftrag + " · " + AuftragKundeName : auftrag;
+                if (!string.IsNullOrEmpty(OrgName)) return OrgName!;
+                if (!string.IsNullOrEmpty(Taetigkeit)) return Taetigkeit!;
+                // Travel is shown if either end is set, with "?" for the missing one, e.g. only
+                // FahrtVon "Lager" gives "Lager → ?". An empty string counts as set here, unlike the
+                // checks above.
+                if (FahrtVon != null || FahrtNach != null)
+                    return $"{FahrtVon ?? "?"} → {FahrtNach ?? "?"}";
+                // Empty when nothing identifies the entry; callers get "" rather than null.
+                return "";
+            }
+        }
     }
 
     /// <summary>
@@ -74,34 +112,6 @@ namespace ValneVik.Zeit.Models
         public int TotalMinutes { get; init; }
         public int TotalPause { get; init; }
         public string? ServerTime { get; init; }
-    }
-
-    public record StempelResult
-    {
-        public bool Ok { get; init; }
-        public string? Id { get; init; }
-        public string? Message { get; init; }
-        public string? Error { get; init; }
-        public string? GeofenceWarning { get; init; }
-        /// <summary>
-        /// null means the server did not say whether an entry was started. It is not the same as
-        /// false.
-        /// </summary>
-        public bool? Started { get; init; }
-        public List<string>? Warnings { get; init; }
-    }
-
-    public record AuftragOption
-    {
-        public string Id { get; init; } = "";
-        public string? Auftragsnummer { get; init; }
-        public string? Titel { get; init; }
-        public string? Status { get; init; }
-        public string? KundeName { get; init; }
-        public int? SollMin { get; init; }
-        public int IstMin { get; init; }
-        public string? GeplantStart { get; init; }
-        public string? GeplantEnde { get; init; }
     }
 
     // Ein einzelner Zeiteintrag aus der Tabelle "Meine Zeit" — öffentlich,
@@ -147,24 +157,19 @@ namespace ValneVik.Zeit.Models
         };
     }
 
-    public record ZeitProject
-    {
-        public string Id { get; init; } = "";
-        public string Name { get; init; } = "";
-        public string? ProjectNumber { get; init; }
-        public string? City { get; init; }
-    }
-
     // org_units sind die hierarchische Firmenstruktur (Projekte, Abteilungen, Lager).
+    /// <summary>
+    /// Organisations-Kategorie / Projekt / Auftrag — gemeinsame Shape.
+    /// </summary>
     public record OrgUnit
     {
-        public string Id { get; init; } = "";
-        public string? ParentId { get; init; }
-        public string Name { get; init; } = "";
-        public string? FullName { get; init; }
-        public string? City { get; init; }
-        public string? Type { get; init; }
-        public int? OrgType { get; init; }
+        [JsonPropertyName("id")]        public string Id { get; init; } = "";
+        [JsonPropertyName("parentId")]  public string? ParentId { get; init; }
+        [JsonPropertyName("name")]      public string Name { get; init; } = "";
+        [JsonPropertyName("fullName")]  public string? FullName { get; init; }
+        [JsonPropertyName("city")]      public string? City { get; init; }
+        [JsonPropertyName("type")]      public string? Type { get; init; }
+        [JsonPropertyName("orgType")]   public int? OrgType { get; init; }
     }
 
     // Stempel-Kategorien (Leistungsarten)
@@ -176,6 +181,16 @@ namespace ValneVik.Zeit.Models
         Fahrt,       // Fahrt/Dienstreise→ Ziel-Projekt/Auftrag/Org
         Geraete,     // Geräte           → Maschine + Einsatzstunden
         Sonstiges,   // Sonstiges        → Freitext
+    }
+
+    public enum WorkerStatus
+    {
+        NichtGestartet,
+        Arbeitet,
+        Pause,
+        Feierabend,
+        Urlaub,
+        Krank,
     }
 
     public static class WorkerStatusHelper

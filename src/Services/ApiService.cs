@@ -9,7 +9,7 @@ namespace ValneVik.Zeit.Services;
 /// </summary>
 public class ApiService
 {
-    private const string BaseUrl = "https://dash.sample-host.example";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("VALNEVIK_API_URL") ?? "https://dash.sample-host.example";
     private const string ApiEndpoint = "/api/v2/data";
     private const string AuthEndpoint = "/api/v2/auth";
 

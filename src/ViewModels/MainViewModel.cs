@@ -138,7 +138,7 @@ public partial class MainViewModel : ObservableObject
     };
 
     // NOTIFICATIONS
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasUnread))] private int _unreadCount;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasUnread), nameof(UnreadBadge))] private int _unreadCount;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsNotifEmpty))] private List<NotificationItem> _notifications = [];
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsNotifEmpty))] private bool _notifLoading;
 
@@ -601,7 +601,7 @@ public partial class MainViewModel : ObservableObject
         {
             var builder = new ToastContentBuilder()
                 .AddAppLogoOverride(new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "logo.png")))
-                .AddText(item.Title, maxLines: 1)
+                .AddText(item.Title, hintMaxLines: 1)
                 .AddArgument("notifId", item.Id);
             if (!string.IsNullOrWhiteSpace(item.Body)) builder.AddText(item.Body);
             if (!string.IsNullOrWhiteSpace(item.Context)) builder.AddAttributionText(item.Context);

@@ -576,6 +576,21 @@ public partial class PopupWindow : Window
 
     private readonly List<(Border Border, string Id)> _orgTreeItems = [];
 
+    /// <summary>
+    /// Depth-first search of the visual tree below parent; returns the first element of type T,
+    /// or null when there is none.
+    /// </summary>
+    private static T? FindChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            if (child is T found) return found;
+            if (FindChild<T>(child) is { } inner) return inner;
+        }
+        return null;
+    }
+
     private void UpdateChipHighlight(WrapPanel wrap, string selected)
     {
         foreach (var child in wrap.Children)
