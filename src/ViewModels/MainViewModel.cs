@@ -233,7 +233,9 @@ public partial class MainViewModel : ObservableObject
             }
             else IsLoading = false;
         }
-        catch { TokenStorage.Clear(); IsLoading = false; }
+        // Only a refused session (HTTP 401) drops the stored tokens. A network or server error keeps
+        // them, so the next start signs in again on its own.
+        catch (Exception ex) { if (ex is ApiException { Message: "HTTP 401" }) TokenStorage.Clear(); IsLoading = false; }
     }
 
     // LOGIN
@@ -327,7 +329,7 @@ public partial class MainViewModel : ObservableObject
             }
             if (Projects.Count > 0) SelectedProjectId = Projects[0].Id;
         }
-        catch { }
+        catch { StatusMessage = "Verbindungsfehler"; }
         finally
         {
             IsLoading = false;
@@ -628,7 +630,8 @@ public partial class MainViewModel : ObservableObject
         var item = Notifications.FirstOrDefault(n => n.Id == id);
         if (item == null || item.IsRead) return;
         // The server is told first. If that call throws, the item stays unread locally.
-        await _notif.MarkReadAsync(id);
+        try { await _notif.MarkReadAsync(id); }
+        catch { return; }
         item.IsRead = true;
         UnreadCount = Math.Max(0, UnreadCount - 1);
         // A new list instance is assigned so bindings refresh, because changing IsRead on an item
@@ -639,7 +642,8 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task MarkAllReadAsync()
     {
-        await _notif.MarkAllReadAsync();
+        try { await _notif.MarkAllReadAsync(); }
+        catch { return; }
         foreach (var n in Notifications) n.IsRead = true;
         UnreadCount = 0; Notifications = [.. Notifications];
     }
