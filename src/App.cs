@@ -12,7 +12,7 @@ public partial class App : Application
 {
     private static Mutex?                  _singleInstanceMutex;
     private        TaskbarIcon?            _trayIcon;
-    private        Views.PopupWindow?      _popup;
+    private        PopupWindow?            _popup;
     private        MainViewModel?          _vm;
 
     protected override void OnStartup(StartupEventArgs e)
@@ -31,7 +31,7 @@ public partial class App : Application
         base.OnStartup(e);
 
         // Show splash on UI thread immediately
-        var splash = new Views.SplashWindow();
+        var splash = new SplashWindow();
         splash.Show();
 
         // Defer setup until after the window is visible (ensures it renders before blocking calls)
@@ -49,7 +49,7 @@ public partial class App : Application
                 }
 
                 _vm = new MainViewModel();
-                _popup = new Views.PopupWindow(_vm);
+                _popup = new PopupWindow(_vm);
 
                 // Handle toast notification clicks — show popup with Benachrichtigungen tab
                 ToastNotificationManagerCompat.OnActivated += toastArgs =>

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using ValneVik.Zeit.Models;
 using ValneVik.Zeit.ViewModels;
 
 namespace ValneVik.Zeit.Views;
@@ -35,10 +36,9 @@ public partial class PopupWindow : Window
 
         foreach (var (value, label) in MainViewModel.SonstigeTypen)
         {
-            var val = value;
             // Each chip's closure captures its own value, so every chip sends the type it
             // displays.
-            SonstigesWrap.Children.Add(CreateChip(label, val, () => _vm.SelectSonstigesTypCommand.Execute(val)));
+            SonstigesWrap.Children.Add(CreateChip(label, value, () => _vm.SelectSonstigesTypCommand.Execute(value)));
         }
 
         _vm.PropertyChanged += (_, args) =>
@@ -297,7 +297,7 @@ public partial class PopupWindow : Window
 
     private void AuftragItem_MouseDown(object sender, MouseButtonEventArgs e)
     {
-        if (sender is Border { DataContext: ValneVik.Zeit.Models.AuftragOption option })
+        if (sender is Border { DataContext: AuftragOption option })
         {
             _vm.SelectAuftragCommand.Execute(option.Id);
         }
@@ -316,7 +316,7 @@ public partial class PopupWindow : Window
             if (container == null) continue;
 
             var border = FindChild<Border>(container);
-            if (border?.DataContext is not ValneVik.Zeit.Models.AuftragOption option) continue;
+            if (border?.DataContext is not AuftragOption option) continue;
 
             var isSelected = option.Id == selectedId;
             if (isSelected)
@@ -341,7 +341,7 @@ public partial class PopupWindow : Window
         }
     }
 
-    private void SetCategory(ToggleButton source, ValneVik.Zeit.Models.StempelCategory cat)
+    private void SetCategory(ToggleButton source, StempelCategory cat)
     {
         // Unchecking the other buttons raises their own Changed handlers, which call back into
         // this method. The flag makes those nested calls return at once, so only the clicked
@@ -370,12 +370,12 @@ public partial class PopupWindow : Window
     }
 
     private void CatPause_Click(object s, RoutedEventArgs e) => _vm.DoPauseCommand.Execute(null);
-    private void CatProjekt_Changed(object s, RoutedEventArgs e) => SetCategory(CatProjekt, ValneVik.Zeit.Models.StempelCategory.Projekt);
-    private void CatBuero_Changed(object s, RoutedEventArgs e) => SetCategory(CatBuero, ValneVik.Zeit.Models.StempelCategory.Buero);
-    private void CatHomeOffice_Changed(object s, RoutedEventArgs e) => SetCategory(CatHomeOffice, ValneVik.Zeit.Models.StempelCategory.HomeOffice);
-    private void CatFahrt_Changed(object s, RoutedEventArgs e) => SetCategory(CatFahrt, ValneVik.Zeit.Models.StempelCategory.Fahrt);
-    private void CatGeraete_Changed(object s, RoutedEventArgs e) => SetCategory(CatGeraete, ValneVik.Zeit.Models.StempelCategory.Geraete);
-    private void CatSonstiges_Changed(object s, RoutedEventArgs e) => SetCategory(CatSonstiges, ValneVik.Zeit.Models.StempelCategory.Sonstiges);
+    private void CatProjekt_Changed(object s, RoutedEventArgs e) => SetCategory(CatProjekt, StempelCategory.Projekt);
+    private void CatBuero_Changed(object s, RoutedEventArgs e) => SetCategory(CatBuero, StempelCategory.Buero);
+    private void CatHomeOffice_Changed(object s, RoutedEventArgs e) => SetCategory(CatHomeOffice, StempelCategory.HomeOffice);
+    private void CatFahrt_Changed(object s, RoutedEventArgs e) => SetCategory(CatFahrt, StempelCategory.Fahrt);
+    private void CatGeraete_Changed(object s, RoutedEventArgs e) => SetCategory(CatGeraete, StempelCategory.Geraete);
+    private void CatSonstiges_Changed(object s, RoutedEventArgs e) => SetCategory(CatSonstiges, StempelCategory.Sonstiges);
 
     private static readonly System.Windows.Media.SolidColorBrush BrandBrush = new(System.Windows.Media.Color.FromRgb(0xCD, 0x6F, 0x48));
     /// <summary>
@@ -389,14 +389,14 @@ public partial class PopupWindow : Window
     /// </summary>
     private static readonly System.Windows.Media.SolidColorBrush HandwerkBgBrush = new(System.Windows.Media.Color.FromArgb(0x1A, 0xEA, 0x58, 0x0C));
 
-    private static readonly Dictionary<ValneVik.Zeit.Models.StempelCategory, string> CatColors = new()
+    private static readonly Dictionary<StempelCategory, string> CatColors = new()
     {
-        [ValneVik.Zeit.Models.StempelCategory.Projekt] = "#10B981",
-        [ValneVik.Zeit.Models.StempelCategory.Buero] = "#8B5CF6",
-        [ValneVik.Zeit.Models.StempelCategory.HomeOffice] = "#14B8A6",
-        [ValneVik.Zeit.Models.StempelCategory.Fahrt] = "#06B6D4",
-        [ValneVik.Zeit.Models.StempelCategory.Geraete] = "#F97316",
-        [ValneVik.Zeit.Models.StempelCategory.Sonstiges] = "#52525B"
+        [StempelCategory.Projekt] = "#10B981",
+        [StempelCategory.Buero] = "#8B5CF6",
+        [StempelCategory.HomeOffice] = "#14B8A6",
+        [StempelCategory.Fahrt] = "#06B6D4",
+        [StempelCategory.Geraete] = "#F97316",
+        [StempelCategory.Sonstiges] = "#52525B"
     };
 
     private void UpdateCategoryUI()
@@ -408,11 +408,11 @@ public partial class PopupWindow : Window
         ProjectPanel.Visibility = cat != null ? Visibility.Visible : Visibility.Collapsed;
         CatEmptyState.Visibility = cat == null ? Visibility.Visible : Visibility.Collapsed;
         Col4Empty.Visibility = cat == null ? Visibility.Visible : Visibility.Collapsed;
-        Col4Projekt.Visibility = cat == ValneVik.Zeit.Models.StempelCategory.Projekt ? Visibility.Visible : Visibility.Collapsed;
-        Col4Buero.Visibility = (cat == ValneVik.Zeit.Models.StempelCategory.Buero || cat == ValneVik.Zeit.Models.StempelCategory.HomeOffice) ? Visibility.Visible : Visibility.Collapsed;
-        Col4Fahrt.Visibility = cat == ValneVik.Zeit.Models.StempelCategory.Fahrt ? Visibility.Visible : Visibility.Collapsed;
-        Col4Geraete.Visibility = cat == ValneVik.Zeit.Models.StempelCategory.Geraete ? Visibility.Visible : Visibility.Collapsed;
-        Col4Sonstiges.Visibility = cat == ValneVik.Zeit.Models.StempelCategory.Sonstiges ? Visibility.Visible : Visibility.Collapsed;
+        Col4Projekt.Visibility = cat == StempelCategory.Projekt ? Visibility.Visible : Visibility.Collapsed;
+        Col4Buero.Visibility = (cat == StempelCategory.Buero || cat == StempelCategory.HomeOffice) ? Visibility.Visible : Visibility.Collapsed;
+        Col4Fahrt.Visibility = cat == StempelCategory.Fahrt ? Visibility.Visible : Visibility.Collapsed;
+        Col4Geraete.Visibility = cat == StempelCategory.Geraete ? Visibility.Visible : Visibility.Collapsed;
+        Col4Sonstiges.Visibility = cat == StempelCategory.Sonstiges ? Visibility.Visible : Visibility.Collapsed;
         Col4ActionBar.Visibility = cat != null ? Visibility.Visible : Visibility.Collapsed;
 
         // A category missing from CatColors leaves the start button with its previous background.
@@ -423,18 +423,18 @@ public partial class PopupWindow : Window
         // Assigning IsChecked raises the Changed handlers. The flag stops them from sending
         // SelectCategory again while the buttons are only being mirrored from the view model.
         _updatingCats = true;
-        CatProjekt.IsChecked = cat == ValneVik.Zeit.Models.StempelCategory.Projekt;
-        CatBuero.IsChecked = cat == ValneVik.Zeit.Models.StempelCategory.Buero;
-        CatHomeOffice.IsChecked = cat == ValneVik.Zeit.Models.StempelCategory.HomeOffice;
-        CatFahrt.IsChecked = cat == ValneVik.Zeit.Models.StempelCategory.Fahrt;
-        CatGeraete.IsChecked = cat == ValneVik.Zeit.Models.StempelCategory.Geraete;
-        CatSonstiges.IsChecked = cat == ValneVik.Zeit.Models.StempelCategory.Sonstiges;
+        CatProjekt.IsChecked = cat == StempelCategory.Projekt;
+        CatBuero.IsChecked = cat == StempelCategory.Buero;
+        CatHomeOffice.IsChecked = cat == StempelCategory.HomeOffice;
+        CatFahrt.IsChecked = cat == StempelCategory.Fahrt;
+        CatGeraete.IsChecked = cat == StempelCategory.Geraete;
+        CatSonstiges.IsChecked = cat == StempelCategory.Sonstiges;
         _updatingCats = false;
     }
 
     private void ProjectItem_MouseDown(object sender, MouseButtonEventArgs e)
     {
-        if (sender is Border { DataContext: ValneVik.Zeit.Models.ZeitProject project })
+        if (sender is Border { DataContext: ZeitProject project })
         {
             // Clicking the already selected project clears the selection (null). Clicking any
             // other project selects it.
@@ -453,7 +453,7 @@ public partial class PopupWindow : Window
             if (container == null) continue;
 
             var border = FindChild<Border>(container);
-            if (border?.DataContext is not ValneVik.Zeit.Models.ZeitProject p) continue;
+            if (border?.DataContext is not ZeitProject p) continue;
 
             var isSelected = p.Id == selectedId;
 
@@ -496,7 +496,7 @@ public partial class PopupWindow : Window
 
     private static readonly string[] OrgTypeIcons = ["🏗", "🏢", "📍", "👥"];
 
-    private void AddOrgNode(ValneVik.Zeit.Models.OrgUnit org, List<ValneVik.Zeit.Models.OrgUnit> all, int depth)
+    private void AddOrgNode(OrgUnit org, List<OrgUnit> all, int depth)
     {
         // A null OrgType falls back to 2, and out-of-range values are clamped to 0..3. For
         // example, 7 becomes 3 and -1 becomes 0, so the array index is always valid.
