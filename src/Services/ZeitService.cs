@@ -138,10 +138,10 @@ namespace ValneVik.Zeit.Services
 
             // Non-string items in "warnings" are skipped. If the array is missing, warnings stays
             // null.
-            System.Collections.Generic.List<string>? warnings = null;
+            List<string>? warnings = null;
             if (root.TryGetProperty("warnings", out var warnEl) && warnEl.ValueKind == JsonValueKind.Array)
             {
-                warnings = new System.Collections.Generic.List<string>();
+                warnings = new List<string>();
                 foreach (var w in warnEl.EnumerateArray())
                 {
                     if (w.ValueKind == JsonValueKind.String)
