@@ -64,7 +64,7 @@ public partial class MainViewModel : ObservableObject
         _notifPollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         _notifPollTimer.Tick += async (_, _) => await PollUnreadCountAsync();
 
-        var (email, pass) = TokenStorage.LoadCredentials();
+        var (email, _) = TokenStorage.LoadCredentials();
         if (email != null) { LoginEmail = email; RememberMe = true; }
         TryAutoLogin();
     }
@@ -487,7 +487,7 @@ public partial class MainViewModel : ObservableObject
         IsActionLoading = true;
         try
         {
-            var result = await _zeit.StempelnAsync("pause", null, null, null, null, null, null, null, null, null, null, null, null, null);
+            var result = await _zeit.StempelnAsync("pause");
             if (result.Error != null) { StatusMessage = result.Error; return; }
             StatusMessage = result.Message; await RefreshStatusAsync();
         }
@@ -502,7 +502,7 @@ public partial class MainViewModel : ObservableObject
         IsActionLoading = true;
         try
         {
-            var result = await _zeit.StempelnAsync("stop", null, null, null, null, null, null, null, null, null, null, null, null, null);
+            var result = await _zeit.StempelnAsync("stop");
             if (result.Error != null) { StatusMessage = result.Error; return; }
             StatusMessage = result.Message; await RefreshStatusAsync();
         }
